@@ -515,13 +515,13 @@ public partial class BrowserTabView : UserControl
     }
 
     /// <summary>
-    /// Logs the suggested path and defers tracking to the dispatcher at background priority; a null
-    /// result path is passed on as an empty string.
+    /// Saves the download in the downloads folder under a free name, logs that path and defers
+    /// tracking to the dispatcher at background priority.
     /// </summary>
     private void Chromium_DownloadStarting(object? sender, CoreWebView2DownloadStartingEventArgs e)
     {
         var operation = e.DownloadOperation;
-        var suggestedPath = e.ResultFilePath ?? string.Empty;
+        var suggestedPath = e.ResultFilePath = _services.Downloads.PrepareDownloadPath(e.ResultFilePath);
         AppLog.Info("ChromiumDownloadStarting", suggestedPath);
         _ = Dispatcher.BeginInvoke(DispatcherPriority.Background, () =>
             TrackChromiumDownload(operation, suggestedPath));

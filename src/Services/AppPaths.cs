@@ -3,6 +3,8 @@
  * a small append-only logger that writes into the logs folder. EnsureCreated makes all the
  * folders. IsStartPage compares a URL with the start page file's URI.
  */
+using System.IO;
+
 namespace JalviNex.Services;
 
 /// <summary>极速浏览器日志工具。</summary>

@@ -118,9 +118,9 @@ public sealed class BrowsingDataService
 
         if (options.DownloadHistory)
         {
-            // removeFiles is false, so the call asks for records only. A null StartTime or EndTime
+            // deleteFiles is false, so the call asks for records only. A null StartTime or EndTime
             // is passed on unchanged.
-            _downloadService.ClearRecords(removeFiles: false, options.StartTime, options.EndTime);
+            _downloadService.ClearRecords(deleteFiles: false, options.StartTime, options.EndTime);
         }
     }
 

@@ -103,7 +103,7 @@ public sealed class FavoriteService
     /// A null folderId selects top-level bookmarks. The sort is repeated in memory because new
     /// bookmarks are appended to the end of Bookmarks, not inserted at their sorted position.
     /// </summary>
-    public IReadOnlyList<FavoriteBookmark> GetBookmarks(long? folderId)
+    public IReadOnlyList<FavoriteBookmark> GetBookmarks(long? folderId = null)
     {
         return Bookmarks
             .Where(item => item.FolderId == folderId)
@@ -112,7 +112,7 @@ public sealed class FavoriteService
             .ToList();
     }
 
-    public IReadOnlyList<FavoriteFolder> GetChildFolders(long? parentId)
+    public IReadOnlyList<FavoriteFolder> GetChildFolders(long? parentId = null)
     {
         return Folders
             .Where(item => item.ParentId == parentId)
@@ -418,6 +418,9 @@ public sealed class FavoriteService
             // Bookmarks are deleted before folders.
             clear.CommandText = "DELETE FROM favorites; DELETE FROM favorite_folders;";
             clear.ExecuteNonQuery();
+            // The collections are emptied too, so AddBookmark does not match a deleted bookmark
+            // by its URL and update it instead of adding it.
+            Load();
         }
 
         var folderMap = new Dictionary<long, long>();

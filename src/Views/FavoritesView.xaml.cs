@@ -264,7 +264,7 @@ public partial class FavoritesView : UserControl
     {
         // A new bookmark defaults to the selected folder. In the all-bookmarks view that folder id
         // is null.
-        var window = new FavoriteEditorWindow(_services.Favorites, _services.SettingsService.Settings, folderId: _selectedFolder?.Id)
+        var window = new FavoriteEditorWindow(_services.Favorites, _services.SettingsService.Settings, defaultFolderId: _selectedFolder?.Id)
         {
             Owner = Window.GetWindow(this)
         };
@@ -363,7 +363,7 @@ public partial class FavoritesView : UserControl
             // The Primary choice replaces the existing favorites and any other non-cancel choice
             // merges. Either way the view is reset to all bookmarks, since the folder that was
             // selected may not exist after the import.
-            _services.Favorites.ImportJson(dialog.FileName, replaceBeforeImport: choice == AppDialogChoice.Primary);
+            _services.Favorites.ImportJson(dialog.FileName, replaceExisting: choice == AppDialogChoice.Primary);
             _showAll = true;
             _selectedFolder = null;
             UpdateAllFavoritesButton();
