@@ -24,7 +24,7 @@ public static partial class UrlNormalizer
             return text;
         }
 
-        // Example: "example.com/a", "localhost:8080" and "192.168.1.1" get a scheme; "hello world"
+        // Example: "example.com/a", "localhost:8080" and "oa.school.edu.cn" get a scheme; "hello world"
         // and "hello" are searched.
         if (HostLike().IsMatch(text))
         {
