@@ -1086,13 +1086,13 @@ public partial class MainWindow : Window
             e.Handled = true;
             return;
         }
-        if (alt && e.Key == Key.Left)
+        if (alt && (e.Key == Key.System ? e.SystemKey : e.Key) == Key.Left)
         {
             _activeTab?.View.GoBack();
             e.Handled = true;
             return;
         }
-        if (alt && e.Key == Key.Right)
+        if (alt && (e.Key == Key.System ? e.SystemKey : e.Key) == Key.Right)
         {
             _activeTab?.View.GoForward();
             e.Handled = true;

@@ -18,7 +18,8 @@ public sealed class DownloadService
 {
     private readonly BrowserDatabase _database;
     /// <summary>
-    /// Holds each operation from StartChromiumDownload until its state leaves InProgress.
+    /// Holds each operation from StartChromiumDownload until it completes or is interrupted other
+    /// than by a user pause.
     /// RemoveRecord checks it to keep tracked rows.
     /// </summary>
     private readonly Dictionary<CoreWebView2DownloadOperation, DownloadRecord> _activeOperations = new();
@@ -335,8 +336,8 @@ public sealed class DownloadService
 
     /// <summary>
     /// The record is updated before the operation is untracked, so the final Completed or
-    /// Interrupted state is persisted. Any state other than InProgress ends tracking and
-    /// unsubscribes both handlers, so later events are ignored.
+    /// Interrupted state is persisted. Any state other than InProgress, except a user pause, ends
+    /// tracking and unsubscribes both handlers, so later events are ignored.
     /// </summary>
     private void DownloadOperation_StateChanged(object? sender, object e)
     {
@@ -348,7 +349,7 @@ public sealed class DownloadService
                 try
                 {
                     UpdateFromOperation(record, operation);
-                    if (operation.State != CoreWebView2DownloadState.InProgress)
+                    if (operation.State != CoreWebView2DownloadState.InProgress && record.Status != DownloadStatus.Paused)
                     {
                         _activeOperations.Remove(operation);
                         operation.BytesReceivedChanged -= DownloadOperation_BytesReceivedChanged;
@@ -378,21 +379,28 @@ public sealed class DownloadService
             ? (long)Math.Min(total, long.MaxValue)
             : 0;
         record.CanResume = operation.CanResume;
-        // A paused download's operation still reports InProgress, so the record's own Paused
-        // status is what disables Pause.
+        // A paused download's operation reports Interrupted, and until it does the record's own
+        // Paused status is what disables Pause.
         record.CanPause = operation.State == CoreWebView2DownloadState.InProgress &&
                           record.Status != DownloadStatus.Paused;
 
         switch (operation.State)
         {
-            // Only terminal states are persisted here. Byte counts from progress events stay in
-            // memory and reach the table only on pause, resume or finish.
+            // Only terminal states and pauses are persisted here. Byte counts from progress events
+            // stay in memory and reach the table only on pause, resume or finish.
             case CoreWebView2DownloadState.Completed:
                 record.Status = DownloadStatus.Completed;
                 record.StateText = "已完成";
                 record.CompletedAt = DateTime.Now;
                 record.CanPause = false;
                 record.CanResume = false;
+                PersistState(record);
+                break;
+            // A user pause interrupts the operation without ending it: the record stays Paused.
+            case CoreWebView2DownloadState.Interrupted
+                when operation.InterruptReason == CoreWebView2DownloadInterruptReason.UserPaused:
+                record.Status = DownloadStatus.Paused;
+                record.StateText = "已暂停";
                 PersistState(record);
                 break;
             case CoreWebView2DownloadState.Interrupted:
