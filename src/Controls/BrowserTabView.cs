@@ -399,6 +399,12 @@ public partial class BrowserTabView : UserControl
         {
             var environment = await _chromiumEnvironment.GetAsync();
             await ChromiumView.EnsureCoreWebView2Async(environment);
+            // A navigation that started while another one was setting up finds setup done here.
+            if (_chromiumInitialized)
+            {
+                return;
+            }
+
             ChromiumView.CoreWebView2.Settings.AreDevToolsEnabled = true;
             ChromiumView.CoreWebView2.Settings.AreDefaultContextMenusEnabled = true;
             ChromiumView.CoreWebView2.Settings.IsStatusBarEnabled = false;
@@ -430,6 +436,7 @@ public partial class BrowserTabView : UserControl
     }
 
     /// <summary>
+    /// Cancels navigations of the hidden view while the legacy engine or an internal page is shown.
     /// Intercepts links to the local host. Internal page paths and search URLs are cancelled here
     /// and re-navigated through the dispatcher, so the new navigation starts only after this
     /// handler has returned. Example: a link with path /history on that host is cancelled and
@@ -437,6 +444,12 @@ public partial class BrowserTabView : UserControl
     /// </summary>
     private void Chromium_NavigationStarting(object? sender, CoreWebView2NavigationStartingEventArgs e)
     {
+        if (_isInternalPage || _engine != BrowserEngineKind.Chromium)
+        {
+            e.Cancel = true;
+            return;
+        }
+
         if (TryBuildInternalPageTarget(e.Uri, out var internalTarget))
         {
             e.Cancel = true;
@@ -552,11 +565,17 @@ public partial class BrowserTabView : UserControl
         ShowError("Chromium 页面进程异常退出", $"页面进程状态：{e.ProcessFailedKind}\n请重新加载页面。");
     }
     /// <summary>
-    /// Same interception as the Chromium handler, but internal pages reached from IE keep the IE
-    /// engine. e.Url may be null, so every branch checks it.
+    /// Same cancelling and interception as the Chromium handler, but internal pages reached from IE
+    /// keep the IE engine. e.Url may be null, so every branch checks it.
     /// </summary>
     private void IeBrowser_Navigating(object? sender, WinForms.WebBrowserNavigatingEventArgs e)
     {
+        if (_isInternalPage || _engine != BrowserEngineKind.InternetExplorer)
+        {
+            e.Cancel = true;
+            return;
+        }
+
         if (e.Url != null && TryBuildInternalPageTarget(e.Url.AbsoluteUri, out var internalTarget))
         {
             e.Cancel = true;

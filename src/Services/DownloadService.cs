@@ -176,10 +176,10 @@ public sealed class DownloadService
         var now = DateTime.Now;
         var record = new DownloadRecord
         {
-            Id = InsertDownloadRecord("IE 系统下载", sourceUrl, string.Empty, BrowserEngineKind.InternetExplorer,
+            Id = InsertDownloadRecord("IE 系统下载", sourceUrl ?? string.Empty, string.Empty, BrowserEngineKind.InternetExplorer,
                 DownloadStatus.Interrupted, 0, 0, now, now),
             FileName = "IE 系统下载",
-            Url = sourceUrl!,
+            Url = sourceUrl ?? string.Empty,
             FilePath = string.Empty,
             Engine = BrowserEngineKind.InternetExplorer,
             StartedAt = now,
@@ -255,8 +255,8 @@ public sealed class DownloadService
     }
 
     /// <summary>
-    /// In the list, each time bound is optional and inclusive. The table delete keeps in-progress
-    /// and paused rows, and applies its time window only when both bounds are given.
+    /// In the list and in the table, each time bound is optional and inclusive. The table delete
+    /// keeps in-progress and paused rows.
     /// </summary>
     public void ClearRecords(bool deleteFiles, DateTime? startTime = null, DateTime? endTime = null)
     {
@@ -283,9 +283,8 @@ public sealed class DownloadService
 
         using var connection = _database.OpenConnection();
         using var command = connection.CreateCommand();
-        var timeFilter = startTime.HasValue && endTime.HasValue
-            ? " AND started_at >= $startTime AND started_at <= $endTime"
-            : string.Empty;
+        var timeFilter = (startTime.HasValue ? " AND started_at >= $startTime" : string.Empty) +
+                         (endTime.HasValue ? " AND started_at <= $endTime" : string.Empty);
         command.CommandText =
             $"""
             DELETE FROM downloads
@@ -293,11 +292,14 @@ public sealed class DownloadService
             """;
         command.Parameters.AddWithValue("$inProgress", (int)DownloadStatus.InProgress);
         command.Parameters.AddWithValue("$paused", (int)DownloadStatus.Paused);
-        if (startTime.HasValue && endTime.HasValue)
+        // The bounds use the same "O" text as the stored started_at values, so the SQL compares
+        // text with text.
+        if (startTime.HasValue)
         {
-            // The bounds use the same "O" text as the stored started_at values, so the SQL
-            // compares text with text.
             command.Parameters.AddWithValue("$startTime", startTime.Value.ToString("O"));
+        }
+        if (endTime.HasValue)
+        {
             command.Parameters.AddWithValue("$endTime", endTime.Value.ToString("O"));
         }
         command.ExecuteNonQuery();

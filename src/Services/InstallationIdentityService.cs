@@ -34,8 +34,9 @@ public sealed class InstallationIdentityService
             {
                 var json = File.ReadAllText(AppPaths.InstallationFile);
                 var stored = JsonSerializer.Deserialize<StoredInstallationIdentity>(json);
-                // A file that can't be read or parsed, or that holds no usable GUID, falls through
-                // to creating a new identity. Any exception is swallowed.
+                // A file that can't be parsed, or that holds no usable GUID, falls through to
+                // creating a new identity. A read that fails, as on a locked file, throws instead,
+                // so the stored identity is not overwritten.
                 if (stored is not null &&
                     Guid.TryParse(stored.Uuid, out var existing) &&
                     existing != Guid.Empty)
@@ -49,7 +50,7 @@ public sealed class InstallationIdentityService
                     return _identity;
                 }
             }
-            catch
+            catch (Exception exception) when (exception is not IOException)
             {
             }
         }

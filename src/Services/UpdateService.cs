@@ -99,7 +99,7 @@ public sealed class UpdateService(InstallationIdentityService installationIdenti
         }
         catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException
                                               or JsonException or KeyNotFoundException or InvalidOperationException
-                                              or UriFormatException)
+                                              or UriFormatException or IOException)
         {
             return Error(current, "检查更新失败：" + exception.Message);
         }

@@ -77,7 +77,8 @@ public partial class FavoritesView : UserControl
 
     /// <summary>
     /// Remembers the selected folder's id before clearing, because rebuilding replaces every node
-    /// object. The Rename and Delete buttons are enabled only while a folder is selected.
+    /// object, and then takes that folder from its new node, or none when it is gone. The Rename
+    /// and Delete buttons are enabled only while a folder is selected.
     /// </summary>
     private void BuildFolderTree()
     {
@@ -90,7 +91,7 @@ public partial class FavoritesView : UserControl
 
         if (selectedId is not null)
         {
-            FindNode(_folderRoots, selectedId.Value);
+            _selectedFolder = FindNode(_folderRoots, selectedId.Value)?.Folder;
         }
 
         RenameFolderButton.IsEnabled = _selectedFolder is not null;
@@ -140,6 +141,8 @@ public partial class FavoritesView : UserControl
         _allBookmarks.Clear();
         _allBookmarks.AddRange(bookmarks.OrderBy(item => item.SortOrder).ThenBy(item => item.Title, StringComparer.CurrentCultureIgnoreCase));
         BookmarksList.ItemsSource = _allBookmarks;
+        // The list is the same object each time, so the control is told to read it again.
+        BookmarksList.Items.Refresh();
         // In folder view with no folder selected, the header falls back to a fixed label.
         CurrentFolderText.Text = _showAll ? "全部收藏" : _selectedFolder?.Name ?? "收藏夹";
         CountText.Text = $"{_allBookmarks.Count} 个收藏";

@@ -41,6 +41,9 @@ public class DownloadsAndPrivacyTests
 
         services.Downloads.RemoveRecord(left);
         Assert.Equal(2, CountDownloads(services));
+        services.Downloads.ClearRecords(deleteFiles: false, startTime: DateTime.Now.AddMinutes(-1));
+        Assert.Equal("done.zip", Assert.Single(services.Downloads.Downloads).FileName);
+        Assert.Equal(1, CountDownloads(services));
 
         AddRow(services, "running.zip", "", DownloadStatus.InProgress, DateTime.Now);
         services.Downloads.ClearRecords(deleteFiles: true);
@@ -48,6 +51,10 @@ public class DownloadsAndPrivacyTests
         Assert.Empty(services.Downloads.Downloads);
         Assert.False(File.Exists(done));
         Assert.Equal(1, CountDownloads(services));
+
+        services.Downloads.AddIeDownload(null);
+        services.Downloads.Load();
+        Assert.Equal(string.Empty, services.Downloads.Downloads[0].Url);
     }
 
     [Fact]
