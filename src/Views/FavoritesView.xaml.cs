@@ -29,7 +29,7 @@ public partial class FavoritesView : UserControl
     /// <summary>
     /// Holds the current filtered and sorted rows that are bound to the bookmark list.
     /// </summary>
-    private readonly List<FavoriteBookmark> _allBookmarks = [];
+    private readonly List<FavoriteBookmark> _shownBookmarks = [];
     /// <summary>
     /// In the shown handlers this is null whenever _showAll is true; every path that sets _showAll
     /// to true also clears it.
@@ -138,17 +138,17 @@ public partial class FavoritesView : UserControl
                 item.Url.Contains(query, StringComparison.OrdinalIgnoreCase));
         }
 
-        _allBookmarks.Clear();
-        _allBookmarks.AddRange(bookmarks.OrderBy(item => item.SortOrder).ThenBy(item => item.Title, StringComparer.CurrentCultureIgnoreCase));
-        BookmarksList.ItemsSource = _allBookmarks;
+        _shownBookmarks.Clear();
+        _shownBookmarks.AddRange(bookmarks.OrderBy(item => item.SortOrder).ThenBy(item => item.Title, StringComparer.CurrentCultureIgnoreCase));
+        BookmarksList.ItemsSource = _shownBookmarks;
         // The list is the same object each time, so the control is told to read it again.
         BookmarksList.Items.Refresh();
         // In folder view with no folder selected, the header falls back to a fixed label.
         CurrentFolderText.Text = _showAll ? "全部收藏" : _selectedFolder?.Name ?? "收藏夹";
-        CountText.Text = $"{_allBookmarks.Count} 个收藏";
+        CountText.Text = $"{_shownBookmarks.Count} 个收藏";
         // The empty-state panel sits over the list and shows only when no rows are left after
         // filtering.
-        EmptyPanel.Visibility = _allBookmarks.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+        EmptyPanel.Visibility = _shownBookmarks.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
     }
 
     private void AllFavorites_Click(object sender, RoutedEventArgs e)
