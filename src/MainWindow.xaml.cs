@@ -1015,6 +1015,8 @@ public partial class MainWindow : Window
         bool control = Keyboard.Modifiers.HasFlag(ModifierKeys.Control);
         bool shift = Keyboard.Modifiers.HasFlag(ModifierKeys.Shift);
         bool alt = Keyboard.Modifiers.HasFlag(ModifierKeys.Alt);
+        // With Alt held, WPF reports Key.System and puts the pressed key in SystemKey.
+        Key altKey = e.Key == Key.System ? e.SystemKey : e.Key;
         if (e.Key == Key.F11)
         {
             ToggleFullScreen();
@@ -1086,13 +1088,13 @@ public partial class MainWindow : Window
             e.Handled = true;
             return;
         }
-        if (alt && (e.Key == Key.System ? e.SystemKey : e.Key) == Key.Left)
+        if (alt && altKey == Key.Left)
         {
             _activeTab?.View.GoBack();
             e.Handled = true;
             return;
         }
-        if (alt && (e.Key == Key.System ? e.SystemKey : e.Key) == Key.Right)
+        if (alt && altKey == Key.Right)
         {
             _activeTab?.View.GoForward();
             e.Handled = true;
